@@ -231,7 +231,7 @@ namespace UX100C_TBK_CL
                 write_log("SendSale", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(0, sResponse.Length - 1), false));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
                 write_log("SendSale", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -360,7 +360,7 @@ namespace UX100C_TBK_CL
                 write_log("Settlement", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(0, sResponse.Length - 1), false));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
                 write_log("Settlement", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -502,7 +502,7 @@ namespace UX100C_TBK_CL
 
                 write_log("GetCards", "Sending Response");
                 PinPadPort.Write(sMessage);
-                TrxRespData = sResponse.Substring(9,sResponse.Length-10);
+                TrxRespData = sResponse.Substring(9,sResponse.Length-11);
                 RetCode = Convert.ToInt32(sResponse.Substring(4, 3));
                 write_log("GetCards", "Entire response to return is: " + TrxRespData);
             }
@@ -625,7 +625,7 @@ namespace UX100C_TBK_CL
 
                 write_log("LastSettle", "Sending Response");
                 PinPadPort.Write(sMessage);
-                TrxRespData = sResponse.Substring(9, sResponse.Length - 10);
+                TrxRespData = sResponse.Substring(9, sResponse.Length - 11);
                 RetCode = Convert.ToInt32(sResponse.Substring(4, 3));
                 write_log("LastSettle", "Entire response to return is: " + TrxRespData);
             }
