@@ -104,6 +104,7 @@ namespace UX100C_TBK_CL.Tests
         public async Task SaleToAPinpadThatAnswersNakTriesThreeTimes()
         {
             using var line = new Pinpad(42);
+            line.Port.ReadTimeout = 30000;
             var pinpad = new UX100 { CommPort = 42 };
             pinpad.PinpadOpen();
             var frames = Task.Run(() =>
