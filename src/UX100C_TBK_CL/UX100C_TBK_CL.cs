@@ -97,7 +97,7 @@ namespace UX100C_TBK_CL
         /// <param name="sCommerceName">Commerce Name. Not sent to the pinpad.</param>
         /// <param name="scuit">Commerce CUIT. Not sent to the pinpad.</param>
         /// <param name="TrxRespData">Returned transaction data as string</param>
-        /// <param name="RetCode">Return Code. If 0 transaction approved. Else transaction rejected</param>
+        /// <param name="RetCode">Return Code. If 0 transaction approved. Else transaction rejected. 99 if no reply could be read</param>
         /// <returns>
         /// true: if pinpad received command correctly. You still need to verify RetCode
         ///       to be sure transaction was done.
@@ -231,7 +231,7 @@ namespace UX100C_TBK_CL
                 write_log("SendSale", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("SendSale", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -248,7 +248,8 @@ namespace UX100C_TBK_CL
                 Thread.Sleep(100);
                 PinPadPort.Write(sMessage);
 
-                RetCode = Convert.ToInt32(sResponse.Substring(6, 2));
+                if (sMessage[0] == NAK || sResponse.Length < 8 || !int.TryParse(sResponse.Substring(6, 2), out RetCode))
+                    RetCode = 99;
 
                 if (RetCode == 0)
                     TrxRespData = sResponse.Substring(1, sResponse.Length - 3);
@@ -258,6 +259,12 @@ namespace UX100C_TBK_CL
                 Thread.Sleep(1000);
 
                 write_log("SendSale", "Entire response to return is: " + TrxRespData);
+            }
+            else
+            {
+                /// No reply within the wait period
+                RetCode = 99;
+                TrxRespData = "";
             }
 
             if (ACKResponse)
@@ -270,7 +277,7 @@ namespace UX100C_TBK_CL
         /// This method does a pinpad settlement
         /// </summary>
         /// <param name="TrxRespData">Returned transaction data as string</param>
-        /// <param name="RetCode">Return Code. If 0 settlement is correct. Else settlement incorrect</param>
+        /// <param name="RetCode">Return Code. If 0 settlement is correct. Else settlement incorrect. 99 if no reply could be read</param>
         /// <returns>
         /// true: if pinpad received command correctly. You still need to verify RetCode
         ///       to be sure transaction was done.
@@ -360,7 +367,7 @@ namespace UX100C_TBK_CL
                 write_log("Settlement", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("Settlement", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -377,11 +384,18 @@ namespace UX100C_TBK_CL
                 Thread.Sleep(100);
                 PinPadPort.Write(sMessage);
 
-                RetCode = Convert.ToInt32(sResponse.Substring(6, 2));
+                if (sMessage[0] == NAK || sResponse.Length < 8 || !int.TryParse(sResponse.Substring(6, 2), out RetCode))
+                    RetCode = 99;
                 if (RetCode == 0) TrxRespData = sResponse.Substring(1, sResponse.Length - 3);
                 else TrxRespData = "";
 
                 write_log("Settlement", "Entire response to return is: " + TrxRespData);
+            }
+            else
+            {
+                /// No ACK, or no reply within the wait period
+                RetCode = 99;
+                TrxRespData = "";
             }
 
             if (ACKResponse)
@@ -395,7 +409,7 @@ namespace UX100C_TBK_CL
         /// </summary>
         /// <param name="iCardNo">Acquirer code</param>
         /// <param name="TrxRespData">Data returned by pinpad</param>
-        /// <param name="RetCode">Return Code returned by pinpad</param>
+        /// <param name="RetCode">Return Code returned by pinpad. 99 if no reply could be read</param>
         /// <returns>
         /// true: if pinpad received command correctly. You still need to verify RetCode
         ///       to be sure transaction was done.
@@ -487,7 +501,7 @@ namespace UX100C_TBK_CL
                 write_log("GetCards", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("GetCards", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -502,9 +516,18 @@ namespace UX100C_TBK_CL
 
                 write_log("GetCards", "Sending Response");
                 PinPadPort.Write(sMessage);
-                TrxRespData = sResponse.Substring(9,sResponse.Length-11);
-                RetCode = Convert.ToInt32(sResponse.Substring(4, 3));
+                TrxRespData = "";
+                if (sMessage[0] == NAK || sResponse.Length < 11 || !int.TryParse(sResponse.Substring(4, 3), out RetCode))
+                    RetCode = 99;
+                else
+                    TrxRespData = sResponse.Substring(9,sResponse.Length-11);
                 write_log("GetCards", "Entire response to return is: " + TrxRespData);
+            }
+            else
+            {
+                /// No ACK, or no reply within the wait period
+                RetCode = 99;
+                TrxRespData = "";
             }
 
             if (ACKResponse)
@@ -518,7 +541,7 @@ namespace UX100C_TBK_CL
         /// </summary>
         /// <param name="iCardNo">Card number</param>
         /// <param name="TrxRespData">Transaction data</param>
-        /// <param name="RetCode">Return code</param>
+        /// <param name="RetCode">Return code. 99 if no reply could be read</param>
         /// <returns>
         /// true: if pinpad received command correctly. You still need to verify RetCode
         ///       to be sure transaction was done.
@@ -610,7 +633,7 @@ namespace UX100C_TBK_CL
                 write_log("LastSettle", "Hexa Response is: " + StrToHex(sResponse, 0));
 
                 //// Calculating CRC from received message to verify against the one messageacter
-                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, sResponse.Length - 3), true));
+                CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("LastSettle", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
                 {
@@ -625,9 +648,18 @@ namespace UX100C_TBK_CL
 
                 write_log("LastSettle", "Sending Response");
                 PinPadPort.Write(sMessage);
-                TrxRespData = sResponse.Substring(9, sResponse.Length - 11);
-                RetCode = Convert.ToInt32(sResponse.Substring(4, 3));
+                TrxRespData = "";
+                if (sMessage[0] == NAK || sResponse.Length < 11 || !int.TryParse(sResponse.Substring(4, 3), out RetCode))
+                    RetCode = 99;
+                else
+                    TrxRespData = sResponse.Substring(9, sResponse.Length - 11);
                 write_log("LastSettle", "Entire response to return is: " + TrxRespData);
+            }
+            else
+            {
+                /// No ACK, or no reply within the wait period
+                RetCode = 99;
+                TrxRespData = "";
             }
 
             if (ACKResponse)

@@ -21,6 +21,7 @@ namespace UX100Sim
         public const byte NAK = 0x15;
         public readonly SerialPort Port;
         readonly Process Socat;
+        bool Stopped;
 
         /// Card code -> (acquirer code, card name)
         static readonly Dictionary<int, (int Acquirer, string Name)> Cards = new()
@@ -43,7 +44,7 @@ namespace UX100Sim
             Port.Open();
         }
 
-        /// Answers frames until the port is closed
+        /// Answers frames until it is stopped
         public void Serve()
         {
             try
@@ -60,7 +61,7 @@ namespace UX100Sim
                     }
                 }
             }
-            catch (Exception) when (!Port.IsOpen)
+            catch (Exception) when (Stopped)
             {
             }
         }
@@ -119,6 +120,7 @@ namespace UX100Sim
 
         public void Dispose()
         {
+            Stopped = true;
             Socat.Kill();
             Port.Close();
         }

@@ -121,28 +121,63 @@ namespace UX100C_TBK_CL.Tests
             pinpad.PinpadClose();
         }
 
-        /// The library answers a reply with ACK when its LRC is right, NAK when it is wrong
+        /// A pinpad that takes the sale but never replies leaves no approval behind
         [Fact]
-        public async Task SaleReplyLrcIsChecked()
+        public async Task SaleWithNoReplyGivesRetCode99()
+        {
+            using var line = new Pinpad(44);
+            var pinpad = new UX100 { CommPort = 44 };
+            pinpad.PinpadOpen();
+            var frames = Task.Run(() =>
+            {
+                line.ReadFrame();
+                line.Port.Write(new[] { Pinpad.ACK }, 0, 1);
+            });
+            RetCode = 0;
+            Assert.True(pinpad.SendSale(900, "", 7, 0, "", "", "", ref TrxRespData, ref RetCode));
+            Assert.Equal(99, RetCode);
+            await frames;
+            pinpad.PinpadClose();
+        }
+
+        /// The library answers a reply with ACK when its LRC is right, NAK when it is wrong;
+        /// a reply that is wrong, cut short or unreadable gives RetCode 99 and no data
+        [Fact]
+        public async Task RepliesAreCheckedBeforeTheyAreRead()
         {
             using var line = new Pinpad(43);
             line.Port.ReadTimeout = 30000;
             var pinpad = new UX100 { CommPort = 43 };
             pinpad.PinpadOpen();
-            foreach (bool lrcRight in new[] { true, false })
+            string sale = "0210|00|000000800|000006|000001", cards = "TAR000" + (char)4 + (char)0 + "0001";
+            byte[] saleWrongLrc = Pinpad.Frame(sale), cardsWrongLrc = Pinpad.Frame(cards);
+            saleWrongLrc[^1] ^= 0x01;
+            cardsWrongLrc[^1] ^= 0x01;
+            var replies = new (bool Sale, byte[] Reply, byte Answer, int RetCode, string Data)[]
+            {
+                (true, Pinpad.Frame(sale), Pinpad.ACK, 0, sale),
+                (true, saleWrongLrc, Pinpad.NAK, 99, ""),
+                (true, new[] { Pinpad.STX }, Pinpad.NAK, 99, ""),
+                (true, Pinpad.Frame("0210"), Pinpad.ACK, 99, ""),
+                (true, Pinpad.Frame("0210|OK|000000800"), Pinpad.ACK, 99, ""),
+                (false, cardsWrongLrc, Pinpad.NAK, 99, ""),
+                (false, Pinpad.Frame("TAR"), Pinpad.ACK, 99, ""),
+                (false, Pinpad.Frame("TARabc" + (char)0 + (char)0), Pinpad.ACK, 99, ""),
+            };
+            foreach (var r in replies)
             {
                 var answer = Task.Run(() =>
                 {
                     line.ReadFrame();
-                    byte[] reply = Pinpad.Frame("0210|00|000000800|000006|000001");
-                    if (!lrcRight)
-                        reply[^1] ^= 0x01;
                     line.Port.Write(new[] { Pinpad.ACK }, 0, 1);
-                    line.Port.Write(reply, 0, reply.Length);
+                    line.Port.Write(r.Reply, 0, r.Reply.Length);
                     return line.Port.ReadByte();
                 });
-                pinpad.SendSale(800, "", 6, 0, "", "", "", ref TrxRespData, ref RetCode);
-                Assert.Equal(lrcRight ? Pinpad.ACK : Pinpad.NAK, await answer);
+                RetCode = 0;
+                Assert.True(r.Sale ? pinpad.SendSale(800, "", 6, 0, "", "", "", ref TrxRespData, ref RetCode)
+                                   : pinpad.GetCards(1, ref TrxRespData, ref RetCode));
+                Assert.Equal(r.Answer, await answer);
+                Assert.Equal((r.RetCode, r.Data), (RetCode, TrxRespData));
             }
             pinpad.PinpadClose();
         }
