@@ -230,7 +230,7 @@ namespace UX100C_TBK_CL
                 write_log("SendSale", "Response received. Response size is " + sResponse.Length);
                 write_log("SendSale", "Hexa Response is: " + StrToHex(sResponse, 0));
 
-                //// Calculating CRC from received message to verify against the one messageacter
+                //// Calculating CRC from received message to verify against the one character
                 CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("SendSale", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
@@ -366,7 +366,7 @@ namespace UX100C_TBK_CL
                 write_log("Settlement", "Response received. Response size is " + sResponse.Length);
                 write_log("Settlement", "Hexa Response is: " + StrToHex(sResponse, 0));
 
-                //// Calculating CRC from received message to verify against the one messageacter
+                //// Calculating CRC from received message to verify against the one character
                 CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("Settlement", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
@@ -500,7 +500,7 @@ namespace UX100C_TBK_CL
                 write_log("GetCards", "Response received. Response size is " + sResponse.Length);
                 write_log("GetCards", "Hexa Response is: " + StrToHex(sResponse, 0));
 
-                //// Calculating CRC from received message to verify against the one messageacter
+                //// Calculating CRC from received message to verify against the one character
                 CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("GetCards", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
@@ -632,7 +632,7 @@ namespace UX100C_TBK_CL
                 write_log("LastSettle", "Response received. Response size is " + sResponse.Length);
                 write_log("LastSettle", "Hexa Response is: " + StrToHex(sResponse, 0));
 
-                //// Calculating CRC from received message to verify against the one messageacter
+                //// Calculating CRC from received message to verify against the one character
                 CRCChar = Convert.ToChar(CalcCRC(sResponse.Substring(1, Math.Max(sResponse.Length - 3, 0)), true));
                 write_log("LastSettle", "Calculated CRC is " + StrToHex(CRCChar.ToString(), 0));
                 if (CRCChar == Convert.ToChar(sResponse.Substring(sResponse.Length - 1, 1)))
